@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using Quartz;
 using Quartz.Impl;
 using Daldefen.Common;
@@ -64,7 +66,7 @@ namespace Daldefen.Payments.PaymentTransports
         public PollingPaymentTransport(int intervalInSeconds = 5)
         {
             IntervalInSeconds = intervalInSeconds;
-            _scheduler = StdSchedulerFactory.GetDefaultScheduler();
+            _scheduler = StdSchedulerFactory.GetDefaultScheduler().GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -81,7 +83,7 @@ namespace Daldefen.Payments.PaymentTransports
         /// </summary>
         public void Dispose()
         {
-            _scheduler.Shutdown();
+            _scheduler.Shutdown().GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -137,7 +139,7 @@ namespace Daldefen.Payments.PaymentTransports
                                 .StartNow()
                                 .Build();
 
-            _scheduler.ScheduleJob(job, trigger);
+            _scheduler.ScheduleJob(job, trigger).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -146,7 +148,7 @@ namespace Daldefen.Payments.PaymentTransports
         private void StartTimer()
         {
             Guard.InstanceNotNull(_scheduler, "Scheduler");
-            _scheduler.Start();
+            _scheduler.Start().GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -208,7 +210,7 @@ namespace Daldefen.Payments.PaymentTransports
             /// When Quartz executes our job, this method will fire
             /// </summary>
             /// <param name="context"></param>
-            public void Execute(IJobExecutionContext context)
+            public Task Execute(IJobExecutionContext context)
             {
                 var paymentProxy = (IPaymentProxy)context.MergedJobDataMap["PaymentsProxy"];
                 var dateThreshold = (TimeSpan) context.MergedJobDataMap["DateThreshold"];
@@ -229,6 +231,7 @@ namespace Daldefen.Payments.PaymentTransports
 
                 // Update Context
                 context.MergedJobDataMap["Payments"] = payments.ToArray();
+                return Task.CompletedTask;
             }
         }
 
@@ -252,16 +255,18 @@ namespace Daldefen.Payments.PaymentTransports
             /// Job To Be Executed
             /// </summary>
             /// <param name="context"></param>
-            public void JobToBeExecuted(IJobExecutionContext context)
+            public Task JobToBeExecuted(IJobExecutionContext context, CancellationToken cancellationToken = default)
             {
+                return Task.CompletedTask;
             }
 
             /// <summary>
             /// Job Execution Vetoed
             /// </summary>
             /// <param name="context"></param>
-            public void JobExecutionVetoed(IJobExecutionContext context)
+            public Task JobExecutionVetoed(IJobExecutionContext context, CancellationToken cancellationToken = default)
             {
+                return Task.CompletedTask;
             }
 
             /// <summary>
@@ -269,13 +274,14 @@ namespace Daldefen.Payments.PaymentTransports
             /// </summary>
             /// <param name="context"></param>
             /// <param name="jobException"></param>
-            public void JobWasExecuted(IJobExecutionContext context, JobExecutionException jobException)
+            public Task JobWasExecuted(IJobExecutionContext context, JobExecutionException jobException, CancellationToken cancellationToken = default)
             {
                 // Get Payments
                 var payments = (Payment[]) context.MergedJobDataMap.Get("Payments");
 
                 // Fire Payment Received Event
                 OnPaymentNotificationsReceived?.Invoke(this, new PaymentListEventArgs {Payments = payments});
+                return Task.CompletedTask;
             }
 
             /// <summary>

@@ -2,6 +2,6 @@ namespace Daldefen.Payments
 {
     internal static class Settings
     {
-        internal static string ApiBaseUrl = "https://posapi.example/pointofsale/api/v2";
+        internal static string ApiBaseUrl = System.Configuration.ConfigurationManager.AppSettings["ApiBaseUrl"] ?? "https://posapi.example/pointofsale/api/v2";
     }
 }
