@@ -171,8 +171,17 @@ namespace Daldefen.Payments
                     _paymentQueue.TryPeek(out payment);
 
                     // Confirm
-                    if (AutoConfirm && !ConfirmPayment(payment.Id, GetPaymentConfirmationStatus(payment.ReceiptStatus)))
-                        throw new Exception("Payment could not be confirmed.");
+                    try
+                    {
+                        if (AutoConfirm && !ConfirmPayment(payment.Id, GetPaymentConfirmationStatus(payment.ReceiptStatus)))
+                            throw new Exception("Payment could not be confirmed.");
+                    }
+                    catch (Exception)
+                    {
+                        // Not confirmed: drop it, the transport receives it again while it waits for confirmation
+                        _paymentQueue.TryDequeue(out payment);
+                        continue;
+                    }
 
                     // Dequeue
                     _paymentQueue.TryDequeue(out payment);
@@ -232,7 +241,7 @@ namespace Daldefen.Payments
         /// <returns></returns>
         public bool ConfirmPayment(long paymentId, PaymentConfirmationStatus status, string message = "")
         {
-            Guard.ArgumentNotLessThanOrEqualToZero((int)paymentId, "Payment Id");
+            Guard.ArgumentNotLessThanOrEqualToZero(paymentId, "Payment Id");
 
             var payment = _paymentProxy.GetPaymentById(paymentId);
             Guard.InstanceNotNull(payment, "Daldefen Payment");

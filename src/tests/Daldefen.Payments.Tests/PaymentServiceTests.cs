@@ -34,10 +34,14 @@ namespace Daldefen.Payments.Tests
             private readonly string _dataFile = Path.GetTempFileName();
             private readonly PosApiStub _stub;
 
-            public StandIn(params Payment[] payments)
+            public StandIn(params Payment[] payments) : this(FreeLoopbackUrl(), payments)
+            {
+            }
+
+            public StandIn(string url, params Payment[] payments)
             {
                 Write(payments);
-                Settings.ApiBaseUrl = FreeLoopbackUrl();
+                Settings.ApiBaseUrl = url;
                 _stub = new PosApiStub(_dataFile, Settings.ApiBaseUrl + "/");
                 _stub.Start();
             }
@@ -121,6 +125,33 @@ namespace Daldefen.Payments.Tests
         }
 
         [Fact]
+        public void ListenForPayments_AfterFailedPollsAndConfirmations_GoesOnAndRaisesThePaymentOnceConfirmed()
+        {
+            // Nothing listens at the API's address yet, so the polls fail; then the service's confirmations are refused (401)
+            var url = Settings.ApiBaseUrl = FreeLoopbackUrl();
+            var service = new PaymentService(Setup.MerchantId, Setup.SiteId, Setup.PosKey, Setup.PosSecret, new PollingPaymentTransport(1),
+                new PosApiPaymentProxy(Setup.MerchantId, Setup.SiteId, Setup.PosKey, Guid.NewGuid()));
+            var received = new ConcurrentQueue<long>();
+            service.PaymentReceived += (sender, args) => received.Enqueue(args.Payment.Id);
+
+            service.ListenForPayments();
+            try
+            {
+                Thread.Sleep(2500);
+                using var standIn = new StandIn(url, NewPayment(1));
+                Thread.Sleep(2500);
+                Assert.Empty(received);
+
+                service._paymentProxy = new PosApiPaymentProxy(Setup.MerchantId, Setup.SiteId, Setup.PosKey, Setup.PosSecret);
+                Assert.True(SpinWait.SpinUntil(() => received.Contains(1), TimeSpan.FromSeconds(20)));
+            }
+            finally
+            {
+                service.Transport.Dispose();
+            }
+        }
+
+        [Fact]
         public void GetPaymentById_ReturnsThePayment_OrNullWhenUnknown()
         {
             using var standIn = new StandIn(NewPayment(1), NewPayment(2));
@@ -153,10 +184,11 @@ namespace Daldefen.Payments.Tests
         [Fact]
         public void ConfirmPayment_ConfirmsIt_SoItIsNoLongerPending()
         {
-            using var standIn = new StandIn(NewPayment(1), NewPayment(2));
+            using var standIn = new StandIn(NewPayment(1), NewPayment(2), NewPayment(3000000000));
             var service = new PaymentService();
 
             Assert.True(service.ConfirmPayment(1, PaymentConfirmationStatus.Success, "paid"));
+            Assert.True(service.ConfirmPayment(3000000000, PaymentConfirmationStatus.Success));
             Assert.Equal(new long[] { 2 }, PendingIds(service));
         }
 

@@ -276,8 +276,8 @@ namespace Daldefen.Payments.PaymentTransports
             /// <param name="jobException"></param>
             public Task JobWasExecuted(IJobExecutionContext context, JobExecutionException jobException, CancellationToken cancellationToken = default)
             {
-                // Get Payments
-                var payments = (Payment[]) context.MergedJobDataMap.Get("Payments");
+                // Get Payments (none when the job failed)
+                var payments = (Payment[]) context.MergedJobDataMap.Get("Payments") ?? new Payment[0];
 
                 // Fire Payment Received Event
                 OnPaymentNotificationsReceived?.Invoke(this, new PaymentListEventArgs {Payments = payments});

@@ -87,7 +87,7 @@ namespace Daldefen.Payments.Proxies
         /// <returns></returns>
         public Payment GetPaymentById(long paymentId)
         {
-            Guard.ArgumentNotLessThanOrEqualToZero((int)paymentId, "Payment Id");
+            Guard.ArgumentNotLessThanOrEqualToZero(paymentId, "Payment Id");
 
             // Uri
             var resource = $"merchants/{_merchantSite.MerchantId}/sites/{_merchantSite.Id}/payments/{paymentId}";
