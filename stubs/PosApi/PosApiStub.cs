@@ -101,7 +101,7 @@ namespace PosApi
                     data = site.Payments.Where(p => p.Id.ToString() == segments[5]).ToList<object>();
                 else if (request.HttpMethod == "POST" && resource == "paymentconfirmations")
                     data = JsonSerializer.Deserialize<List<PaymentConfirmation>>(request.InputStream, Json)
-                        .Select(c => (object)(site.Payments.Any(p => p.Id == c.PaymentId) && (_confirmed[c.PaymentId] = true))).ToList();
+                        .Select(c => (object)(site.Payments.Any(p => p.Id == c.PaymentId) && _confirmed.TryAdd(c.PaymentId, true))).ToList();
 
                 if (data != null)
                     (status, response.StatusId, response.Message, response.Data) = (200, ResponseStatus.Success, null, data);
