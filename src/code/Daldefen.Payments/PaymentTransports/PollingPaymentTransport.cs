@@ -118,7 +118,7 @@ namespace Daldefen.Payments.PaymentTransports
             _checkForPaymentsJob = CreateCheckForPaymentsJob(_paymentProxy);
 
             // Create Job Listener (will fire of event when job completed)
-            _scheduler.ListenerManager.AddJobListener(CreateCheckPaymentsForJobListener());
+            _scheduler.ListenerManager.AddJobListener(CreateCheckForPaymentsJobListener());
 
             // Set up Quartz
             CreateTimer(_checkForPaymentsJob, IntervalInSeconds);
@@ -173,10 +173,10 @@ namespace Daldefen.Payments.PaymentTransports
         /// Create  Job Listener
         /// </summary>
         /// <returns></returns>
-        private IJobListener CreateCheckPaymentsForJobListener()
+        private IJobListener CreateCheckForPaymentsJobListener()
         {
             var listener = new CheckForPaymentsJobListener(_jobListenerName);
-            listener.OnPaymentNotificationsReceived += ListenerOnOnPaymentNotificationsReceived;
+            listener.OnPaymentNotificationsReceived += ListenerOnPaymentNotificationsReceived;
 
             return listener;
         }
@@ -188,7 +188,7 @@ namespace Daldefen.Payments.PaymentTransports
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="paymentListEventArgs"></param>
-        private void ListenerOnOnPaymentNotificationsReceived(object sender, PaymentListEventArgs paymentListEventArgs)
+        private void ListenerOnPaymentNotificationsReceived(object sender, PaymentListEventArgs paymentListEventArgs)
         {
             foreach (var payment in paymentListEventArgs.Payments)
             {
