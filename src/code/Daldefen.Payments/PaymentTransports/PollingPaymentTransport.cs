@@ -109,7 +109,7 @@ namespace Daldefen.Payments.PaymentTransports
         public void Initialize(long merchantId, long siteId, Guid posKey, Guid posSecret, IPaymentProxy paymentProxy)
         {
             Guard.ArgumentNotLessThanOrEqualToZero(merchantId, "Merchant Id");
-            Guard.ArgumentNotLessThanOrEqualToZero((int)siteId, "Site Id");
+            Guard.ArgumentNotLessThanOrEqualToZero(siteId, "Site Id");
             Guard.ArgumentNotGuidEmpty(posKey, "POS Key");
             Guard.ArgumentNotGuidEmpty(posSecret, "POS Secret");
 
