@@ -186,8 +186,7 @@ namespace Daldefen.Payments
                     // Dequeue
                     _paymentQueue.TryDequeue(out payment);
                     // Send Event
-                    var handler = PaymentReceived;
-                    handler?.Invoke(this, new PaymentEventArgs { Payment = payment });
+                    PaymentReceived?.Invoke(this, new PaymentEventArgs { Payment = payment });
                 }
             }
         }
