@@ -37,7 +37,7 @@ namespace Daldefen.Payments
         internal IPaymentProxy _paymentProxy;
 
         /// <summary>
-        /// Defines whether pullrequest should be automatically confirmed.
+        /// Defines whether received payments should be automatically confirmed.
         /// </summary>
         public bool AutoConfirm { get; set; } = true;
 
